@@ -35,7 +35,7 @@ namespace RdpSpravce
             return t.ToString();
         }
 
-        private static bool UzivateleSedi(string a, string b) { a = Posledni(a); b = Posledni(b); return a.Length > 0 && string.Equals(a, b, StringComparison.OrdinalIgnoreCase); }
+        internal static bool UzivateleSedi(string a, string b) { a = Posledni(a); b = Posledni(b); return a.Length > 0 && string.Equals(a, b, StringComparison.OrdinalIgnoreCase); }
         private static string Posledni(string u) { u = (u ?? string.Empty).Trim(); int j = u.LastIndexOf('\\'); return j >= 0 ? u.Substring(j + 1) : u; }
 
         public static string SlozkaDocasna { get { return Path.Combine(Path.GetTempPath(), "RDP-Spravce"); } }
