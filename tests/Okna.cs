@@ -28,27 +28,24 @@ namespace RdpSpravce.Testy
         public static void Odpovez<T>(Action<T> akce) where T : Form
         {
             fronta.Enqueue(f => akce(Assert.IsAssignableFrom<T>(f)));
-            if (casovac != null) return;
-            casovac = new Timer();
-            casovac.Interval = 30;
-            casovac.Tick += delegate
+        }
+
+        private static void Tik(object s, EventArgs e)
+        {
+            Form f = Application.OpenForms.Cast<Form>().LastOrDefault(x => x.Modal && x.Visible);
+            if (f == null || f == posledni) return;
+            posledni = f;
+            Action<Form> a = fronta.Count > 0 ? fronta.Dequeue() : x => { throw new InvalidOperationException("Nečekané okno: " + x.Text); };
+            f.BeginInvoke((MethodInvoker)delegate
             {
-                Form f = Application.OpenForms.Cast<Form>().LastOrDefault(x => x.Modal && x.Visible);
-                if (f == null || f == posledni || fronta.Count == 0) return;
-                posledni = f;
-                Action<Form> a = fronta.Dequeue();
-                f.BeginInvoke((MethodInvoker)delegate
+                try { a(f); }
+                catch (Exception ex)
                 {
-                    try { a(f); }
-                    catch (Exception ex)
-                    {
-                        chyba = chyba ?? ex;
-                        fronta.Clear();
-                        foreach (Form m in Application.OpenForms.Cast<Form>().Where(x => x.Modal).ToList()) m.DialogResult = DialogResult.Cancel;
-                    }
-                });
-            };
-            casovac.Start();
+                    chyba = chyba ?? ex;
+                    fronta.Clear();
+                    foreach (Form m in Application.OpenForms.Cast<Form>().Where(x => x.Modal).ToList()) m.DialogResult = DialogResult.Cancel;
+                }
+            });
         }
 
         /// <summary>Odpoví na MessageBox tlačítkem "odpoved" a zapamatuje si jeho text.</summary>
@@ -86,7 +83,9 @@ namespace RdpSpravce.Testy
         /// <summary>Ověří, že se spotřebovaly všechny odpovědi, a vrátí se do výchozího stavu.</summary>
         public static void Hotovo()
         {
-            if (chyba != null) throw new Exception("Odpověď na okno selhala", chyba);
+            Exception ch = chyba;
+            chyba = null;
+            if (ch != null) throw new Exception("Odpověď na okno selhala", ch);
             Assert.Empty(fronta);
             posledni = null;
         }
@@ -97,6 +96,11 @@ namespace RdpSpravce.Testy
             zpravy.Clear();
             chyba = null;
             posledni = null;
+            if (casovac != null) return;
+            casovac = new Timer();
+            casovac.Interval = 30;
+            casovac.Tick += Tik;
+            casovac.Start();
         }
 
         public static IEnumerable<Control> Vse(Control c)
@@ -180,6 +184,7 @@ namespace RdpSpravce.Testy
             foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) f.Dispose();
             Program.Demo = false;
             try { Directory.Delete(Slozka, true); } catch { }
+            Okna.Hotovo();
         }
     }
 }
