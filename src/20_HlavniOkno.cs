@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.IO;
 using System.Windows.Forms;
 
 namespace RdpSpravce
@@ -16,7 +17,8 @@ namespace RdpSpravce
         private readonly ToolStripMenuItem mPripojeni = new ToolStripMenuItem("Připojení");
         private readonly ToolStripMenuItem mPripojitJako = new ToolStripMenuItem("Připojit jako");
         private readonly ToolStripMenuItem mDlazdice = new ToolStripMenuItem("Dlaždice");
-        private ToolStripMenuItem mSmazatSystemove;
+        private readonly ToolStripMenuItem mSloucit = new ToolStripMenuItem("Sloučit do");
+        private ToolStripMenuItem mSmazatSystemove, mNovePC;
         private bool plnim;
 
         public HlavniOkno()
@@ -35,10 +37,20 @@ namespace RdpSpravce
             mPripojeni.DropDownItems.Add(mPripojitJako);
             Polozka(mPripojeni, "Uložit jako .rdp…", delegate { UlozRdp(); });
             mSmazatSystemove = Polozka(mPripojeni, "Smazat systémové heslo serveru", delegate { SmazSystemove(); });
+            mPripojeni.DropDownItems.Add(new ToolStripSeparator());
+            mNovePC = Polozka(mPripojeni, "Nové PC…", delegate { UpravPC(new Pripojeni(), true); });
+            Polozka(mPripojeni, "Upravit…", delegate { UpravPC(Vybrane(), false); });
+            Polozka(mPripojeni, "Smazat", delegate { SmazPC(); });
+            mPripojeni.DropDownItems.Add(mSloucit);
             ToolStripMenuItem mUcty = new ToolStripMenuItem("Účty");
             Polozka(mUcty, "Účty…", delegate { Ucty(); });
             Polozka(mUcty, "Doplnit hesla hromadně…", delegate { HromadnaHesla(); });
             ToolStripMenuItem mData = new ToolStripMenuItem("Data");
+            Polozka(mData, "Import souboru RDB…", delegate { ImportRdb(); });
+            Polozka(mData, "Import složky aplikace Remote Desktop…", delegate { ImportSlozky(); });
+            mData.DropDownItems.Add(new ToolStripSeparator());
+            Polozka(mData, "Záloha…", delegate { Zalohuj(); });
+            Polozka(mData, "Obnovit ze zálohy…", delegate { ObnovZeZalohy(); });
             ToolStripMenuItem mZobrazeni = new ToolStripMenuItem("Zobrazení");
             mDlazdice.CheckOnClick = true;
             mDlazdice.Click += delegate
@@ -236,9 +248,18 @@ namespace RdpSpravce
         {
             Pripojeni p = Vybrane();
             foreach (ToolStripItem i in mPripojeni.DropDownItems) i.Enabled = p != null;
+            mNovePC.Enabled = true;
             mSmazatSystemove.Enabled = p != null && Hesla.ExistujeTermsrv(Spoustec.Server(p.Adresa));
             mPripojitJako.DropDownItems.Clear();
+            mSloucit.DropDownItems.Clear();
             if (p == null) return;
+            foreach (Pripojeni cil in data.Pripojeni)
+                if (cil != p && string.Equals(cil.Adresa.Trim(), p.Adresa.Trim(), StringComparison.OrdinalIgnoreCase))
+                {
+                    Pripojeni c = cil;
+                    Polozka(mSloucit, cil.ZobrazovanyNazev, delegate { Sluc(p, c); });
+                }
+            mSloucit.Enabled = mSloucit.DropDownItems.Count > 0;
             foreach (Ucet u in p.UctyPC(data))
             {
                 Ucet x = u;
@@ -262,7 +283,7 @@ namespace RdpSpravce
             }
             catch (Exception ex)
             {
-                MessageBox.Show(this, ex.Message, Program.Nazev, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                Upozorni(ex.Message);
             }
         }
 
@@ -306,6 +327,43 @@ namespace RdpSpravce
             Zprava("Systémové heslo serveru " + server + " je smazané.");
         }
 
+        private void UpravPC(Pripojeni p, bool novy)
+        {
+            if (p == null) return;
+            using (DialogPC d = new DialogPC(data, p, novy))
+            {
+                if (d.ShowDialog(this) != DialogResult.OK) return;
+                if (novy) data.Pripojeni.Add(p);
+                Uloz();
+                Obnov(p);
+            }
+        }
+
+        private void SmazPC()
+        {
+            Pripojeni p = Vybrane();
+            if (p == null) return;
+            if (MessageBox.Show(this, "Smazat PC „" + p.ZobrazovanyNazev + "“?", Program.Nazev,
+                MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
+            data.Pripojeni.Remove(p);
+            Uloz();
+            Obnov(null);
+        }
+
+        /// <summary>Přesune účty PC p do dalších účtů PC cil a p odstraní; import ho pak přeskočí.</summary>
+        private void Sluc(Pripojeni p, Pripojeni cil)
+        {
+            List<string> ucty = new List<string> { p.UcetId };
+            ucty.AddRange(p.DalsiUcty);
+            foreach (string id in ucty)
+                if (!string.IsNullOrEmpty(id) && id != cil.UcetId && !cil.DalsiUcty.Contains(id)) cil.DalsiUcty.Add(id);
+            data.Pripojeni.Remove(p);
+            data.Sloucene.Add(p.Id);
+            Uloz();
+            Obnov(cil);
+            Zprava("„" + p.ZobrazovanyNazev + "“ je sloučené do „" + cil.ZobrazovanyNazev + "“.");
+        }
+
         private void Ucty()
         {
             using (OknoUcty o = new OknoUcty(data))
@@ -325,14 +383,118 @@ namespace RdpSpravce
                         if (!ucty.Contains(u) && !Hesla.MaHeslo(u)) ucty.Add(u);
             if (ucty.Count == 0)
             {
-                MessageBox.Show(this, "Žádný účet, který PC potřebuje, heslo nepostrádá.", Program.Nazev,
-                    MessageBoxButtons.OK, MessageBoxIcon.Information);
+                Oznam("Žádný účet, který PC potřebuje, heslo nepostrádá.");
                 return;
             }
             using (OknoHromadnaHesla o = new OknoHromadnaHesla(ucty))
             {
                 o.ShowDialog(this);
                 if (o.Zmeneno) { Uloz(); Obnov(Vybrane()); }
+            }
+        }
+
+        private void Upozorni(string text)
+        {
+            MessageBox.Show(this, text, Program.Nazev, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+        }
+
+        private void Oznam(string text)
+        {
+            MessageBox.Show(this, text, Program.Nazev, MessageBoxButtons.OK, MessageBoxIcon.Information);
+        }
+
+        private void ImportRdb()
+        {
+            using (OpenFileDialog d = new OpenFileDialog())
+            {
+                d.Filter = "Export aplikace Remote Desktop (*.rdb)|*.rdb|Všechny soubory|*.*";
+                if (d.ShowDialog(this) == DialogResult.OK) Importuj(() => Import.ZRdb(data, d.FileName));
+            }
+        }
+
+        private void ImportSlozky()
+        {
+            using (FolderBrowserDialog d = new FolderBrowserDialog())
+            {
+                d.Description = "Složka RemoteDesktopData aplikace Remote Desktop";
+                if (Directory.Exists(Import.SlozkaAplikace)) d.SelectedPath = Import.SlozkaAplikace;
+                if (d.ShowDialog(this) == DialogResult.OK) Importuj(() => Import.ZeSlozky(data, d.SelectedPath));
+            }
+        }
+
+        private void Importuj(Func<VysledekImportu> import)
+        {
+            VysledekImportu v;
+            try
+            {
+                v = import();
+            }
+            catch (Exception ex)
+            {
+                Upozorni(ex.Message);
+                return;
+            }
+            Uloz();
+            Obnov(Vybrane());
+            Oznam(v.ToString());
+        }
+
+        private void Zalohuj()
+        {
+            using (SaveFileDialog d = new SaveFileDialog())
+            {
+                d.Filter = "Záloha RDP Správce (*" + Zaloha.Pripona + ")|*" + Zaloha.Pripona;
+                if (d.ShowDialog(this) != DialogResult.OK) return;
+                DialogResult sHesly = MessageBox.Show(this, "Zahrnout do zálohy i uložená hesla účtů? Zašifrují se heslem zálohy.",
+                    Program.Nazev, MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question);
+                if (sHesly == DialogResult.Cancel) return;
+                string heslo = null;
+                if (sHesly == DialogResult.Yes)
+                    using (DialogHesloZalohy h = new DialogHesloZalohy(true, "Hesla účtů se zašifrují tímto heslem. Bez něj je ze zálohy nepůjde obnovit."))
+                    {
+                        if (h.ShowDialog(this) != DialogResult.OK) return;
+                        heslo = h.Heslo;
+                    }
+                int pocet = Zaloha.Uloz(data, d.FileName, heslo);
+                Oznam("Záloha je uložená v " + d.FileName + ".\r\nUložených hesel: " + pocet + ".");
+            }
+        }
+
+        private void ObnovZeZalohy()
+        {
+            using (OpenFileDialog d = new OpenFileDialog())
+            {
+                d.Filter = "Záloha RDP Správce (*" + Zaloha.Pripona + ")|*" + Zaloha.Pripona;
+                if (d.ShowDialog(this) != DialogResult.OK) return;
+                Zaloha.Obsah o;
+                try
+                {
+                    o = Zaloha.Nacti(d.FileName);
+                }
+                catch (Exception ex)
+                {
+                    Upozorni(ex.Message);
+                    return;
+                }
+                if (MessageBox.Show(this, "Obnovit zálohu z " + o.Vytvoreno.ToString("d. M. yyyy H:mm") + " (počítač " + o.Pocitac + ", " + o.VerzeProgramu
+                    + ") s " + o.Data.Pripojeni.Count + " PC?\r\n\r\nSoučasná data se nahradí.", Program.Nazev,
+                    MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
+                data = o.Data;
+                Uloz();
+                Dictionary<string, string> hesla = null;
+                while (o.MaHesla && hesla == null)
+                    using (DialogHesloZalohy h = new DialogHesloZalohy(false, "Záloha obsahuje zašifrovaná hesla účtů. Zadejte heslo zálohy."))
+                    {
+                        if (h.ShowDialog(this) != DialogResult.OK) break;
+                        try { hesla = Zaloha.RozsifrujHesla(o, h.Heslo); }
+                        catch (Exception ex) { Upozorni(ex.Message); }
+                    }
+                int pocet = 0;
+                if (hesla != null)
+                    foreach (Ucet u in data.Ucty)
+                        if (hesla.ContainsKey(u.Id)) { Hesla.UlozHesloUctu(u, hesla[u.Id]); pocet++; }
+                Obnov(null);
+                Oznam("Obnoveno " + data.Pripojeni.Count + " PC a " + pocet + " hesel.");
             }
         }
     }

@@ -131,4 +131,81 @@ namespace RdpSpravce
             return true;
         }
     }
+
+    /// <summary>Nové nebo upravované PC: adresa, skupina, účty a nastavení připojení.</summary>
+    public class DialogPC : DialogZaklad
+    {
+        private readonly Data data;
+        private readonly Pripojeni p;
+        private TextBox nazev, adresa, poznamka;
+        private ComboBox skupina, ucet, zvuk;
+        private CheckedListBox dalsi;
+        private CheckBox schranka, celaObrazovka, admin;
+
+        public DialogPC(Data data, Pripojeni p, bool novy)
+        {
+            this.data = data;
+            this.p = p;
+            Zacni(novy ? "Nové PC" : "Upravit PC", 520);
+            nazev = Pole("Název", p.Nazev, 360);
+            adresa = Pole("Adresa", p.Adresa, 360);
+            skupina = Radek("Skupina", new ComboBox(), 360);
+            foreach (Skupina s in data.Skupiny) skupina.Items.Add(s.Nazev);
+            Skupina sk = data.NajdiSkupinu(p.SkupinaId);
+            skupina.Text = sk == null ? string.Empty : sk.Nazev;
+            List<Ucet> ucty = new List<Ucet>(data.Ucty);
+            ucty.Sort(delegate(Ucet a, Ucet b) { return String.Compare(a.ToString(), b.ToString(), StringComparison.CurrentCultureIgnoreCase); });
+            ucet = Radek("Účet", new ComboBox(), 360);
+            ucet.DropDownStyle = ComboBoxStyle.DropDownList;
+            ucet.Items.Add("(zadat při připojení)");
+            dalsi = Radek("Další účty", new CheckedListBox { Height = 110, IntegralHeight = false, CheckOnClick = true }, 360);
+            foreach (Ucet u in ucty)
+            {
+                ucet.Items.Add(u);
+                dalsi.Items.Add(u, p.DalsiUcty.Contains(u.Id));
+            }
+            Ucet hlavni = data.NajdiUcet(p.UcetId);
+            ucet.SelectedIndex = hlavni == null ? 0 : ucet.Items.IndexOf(hlavni);
+            zvuk = Radek("Zvuk", new ComboBox(), 200);
+            zvuk.DropDownStyle = ComboBoxStyle.DropDownList;
+            zvuk.Items.AddRange(new object[] { "tady", "vzdálený počítač", "zakázáno" });
+            zvuk.SelectedIndex = Math.Max(0, Math.Min(2, p.Zvuk));
+            schranka = Volba("Schránka", p.Schranka);
+            celaObrazovka = Volba("Celá obrazovka", p.CelaObrazovka);
+            admin = Volba("Relace správce (/admin)", p.AdminRelace);
+            poznamka = Pole("Poznámka", p.Poznamka, 360);
+            Dokonci("OK");
+        }
+
+        private CheckBox Volba(string text, bool hodnota)
+        {
+            CheckBox c = new CheckBox();
+            c.Text = text;
+            c.Checked = hodnota;
+            c.AutoSize = true;
+            c.Location = new Point(140, Y);
+            Controls.Add(c);
+            Y += 26;
+            return c;
+        }
+
+        protected override bool Over()
+        {
+            if (adresa.Text.Trim().Length == 0) { Chyba("Zadejte adresu PC."); return false; }
+            p.Nazev = nazev.Text.Trim();
+            p.Adresa = adresa.Text.Trim();
+            Skupina s = data.SkupinaPodleNazvu(skupina.Text, true);
+            p.SkupinaId = s == null ? string.Empty : s.Id;
+            Ucet u = ucet.SelectedItem as Ucet;
+            p.UcetId = u == null ? string.Empty : u.Id;
+            p.DalsiUcty.Clear();
+            foreach (Ucet d in dalsi.CheckedItems) p.DalsiUcty.Add(d.Id);
+            p.Zvuk = zvuk.SelectedIndex;
+            p.Schranka = schranka.Checked;
+            p.CelaObrazovka = celaObrazovka.Checked;
+            p.AdminRelace = admin.Checked;
+            p.Poznamka = poznamka.Text.Trim();
+            return true;
+        }
+    }
 }
