@@ -20,6 +20,7 @@ namespace RdpSpravce
         private readonly ToolStripMenuItem mSloucit = new ToolStripMenuItem("Sloučit do");
         private ToolStripMenuItem mSmazatSystemove, mNovePC;
         private bool plnim;
+        private static readonly string FiltrZalohy = "Záloha RDP Správce (*" + Zaloha.Pripona + ")|*" + Zaloha.Pripona;
 
         public HlavniOkno()
         {
@@ -443,7 +444,7 @@ namespace RdpSpravce
         {
             using (SaveFileDialog d = new SaveFileDialog())
             {
-                d.Filter = "Záloha RDP Správce (*" + Zaloha.Pripona + ")|*" + Zaloha.Pripona;
+                d.Filter = FiltrZalohy;
                 if (d.ShowDialog(this) != DialogResult.OK) return;
                 DialogResult sHesly = MessageBox.Show(this, "Zahrnout do zálohy i uložená hesla účtů? Zašifrují se heslem zálohy.",
                     Program.Nazev, MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question);
@@ -464,7 +465,7 @@ namespace RdpSpravce
         {
             using (OpenFileDialog d = new OpenFileDialog())
             {
-                d.Filter = "Záloha RDP Správce (*" + Zaloha.Pripona + ")|*" + Zaloha.Pripona;
+                d.Filter = FiltrZalohy;
                 if (d.ShowDialog(this) != DialogResult.OK) return;
                 Zaloha.Obsah o;
                 try

@@ -13,15 +13,14 @@ namespace RdpSpravce.Testy
         [Fact]
         public void ZobraziSkupinyVPoradiDatBezSkupinyNakonecAPrepinaNaStrom()
         {
-            Program.Demo = true;
-            RdpSpravce.Ukazka.Priprav();
-            Data d = Uloziste.Nacti();
-            d.Skupiny.Add(new Skupina { Nazev = "Prázdná" });
-            d.Skupiny[1].Rozbalena = false;
-            d.Pripojeni.Add(new Pripojeni { Adresa = "zz.example", SkupinaId = "neznámá" });
-            d.Pripojeni.Add(new Pripojeni { Nazev = "Bez 1", Adresa = "a.example" });
-            Uloziste.Uloz(d);
-            HlavniOkno o = Otevri();
+            HlavniOkno o = Ukazka(d =>
+            {
+                d.Skupiny.Add(new Skupina { Nazev = "Prázdná" });
+                d.Skupiny[1].Rozbalena = false;
+                d.Pripojeni.Add(new Pripojeni { Adresa = "zz.example", SkupinaId = "neznámá" });
+                d.Pripojeni.Add(new Pripojeni { Nazev = "Bez 1", Adresa = "a.example" });
+            });
+            Data data = Uloziste.Nacti();
 
             Assert.Equal("RDP Správce v0.1.6 - ukázka", o.Text);
             Assert.Equal(new[] { "ALFA Novák na PC-02", "ALFA server (AD)", "ALFA stavbyvedoucí – notebook", "ALFA Svobodová na PC-05", "ALFA tiskový server" },
@@ -33,7 +32,7 @@ namespace RdpSpravce.Testy
             TreeView strom = Okna.Prvek<TreeView>(o);
             Assert.True(strom.Visible);
             Assert.False(Okna.Prvek<MrizkaDlazdic>(o).Visible);
-            Assert.Equal(d.Skupiny.Take(4).Select(s => s.Nazev).Concat(new[] { "Bez skupiny" }), strom.Nodes.Cast<TreeNode>().Select(n => n.Text));
+            Assert.Equal(data.Skupiny.Take(4).Select(s => s.Nazev).Concat(new[] { "Bez skupiny" }), strom.Nodes.Cast<TreeNode>().Select(n => n.Text));
             Assert.Equal(new[] { "Bez 1", "zz.example" }, strom.Nodes[4].Nodes.Cast<TreeNode>().Select(n => n.Text));
             Assert.True(strom.Nodes[0].IsExpanded);
             Assert.False(strom.Nodes[1].IsExpanded);
@@ -67,16 +66,14 @@ namespace RdpSpravce.Testy
         [Fact]
         public void StavPCPodleHeslaUctuASystemovehoHeslaServeru()
         {
-            Program.Demo = true;
-            RdpSpravce.Ukazka.Priprav();
-            Data d = Uloziste.Nacti();
-            Ucet jiny = new Ucet { Uzivatel = "ADMIN" };
-            d.Ucty.Add(jiny);
-            d.Pripojeni.Add(new Pripojeni { Nazev = "Shoda za lomítkem", Adresa = "x.example:3390", UcetId = jiny.Id });
-            d.Pripojeni.Add(new Pripojeni { Nazev = "Bez účtu se systémovým", Adresa = "x.example" });
-            Uloziste.Uloz(d);
-            RdpSpravce.Ukazka.SystemovaHesla()["x.example"] = "JINA\\Admin";
-            HlavniOkno o = Otevri();
+            HlavniOkno o = Ukazka(d =>
+            {
+                Ucet jiny = new Ucet { Uzivatel = "ADMIN" };
+                d.Ucty.Add(jiny);
+                d.Pripojeni.Add(new Pripojeni { Nazev = "Shoda za lomítkem", Adresa = "x.example:3390", UcetId = jiny.Id });
+                d.Pripojeni.Add(new Pripojeni { Nazev = "Bez účtu se systémovým", Adresa = "x.example" });
+                RdpSpravce.Ukazka.SystemovaHesla()["x.example"] = "JINA\\Admin";
+            });
 
             foreach (string zelena in new[] { "ALFA server (AD)", "ALFA Novák na PC-02", "BETA terminálový server", "GAMA sklad terminál", "Shoda za lomítkem", "Bez účtu se systémovým" })
                 Assert.Equal(Dlazdice.Zelena, Karta(o, zelena).Pruh);
@@ -100,12 +97,7 @@ namespace RdpSpravce.Testy
         [Fact]
         public void PripojitUkaziTextSpoustaceAChybuVeZprave()
         {
-            Program.Demo = true;
-            RdpSpravce.Ukazka.Priprav();
-            Data d = Uloziste.Nacti();
-            d.Pripojeni.Add(new Pripojeni { Nazev = "Bez adresy" });
-            Uloziste.Uloz(d);
-            HlavniOkno o = Otevri();
+            HlavniOkno o = Ukazka(d => d.Pripojeni.Add(new Pripojeni { Nazev = "Bez adresy" }));
             Vyber(o, "ALFA server (AD)");
             Okna.Polozka(o, "Připojení", "Připojit").PerformClick();
             Assert.Equal("Ukázkový režim - připojení k srv01.alfa.example jako ALFA\\Administrator se nespouští.", Stav(o));

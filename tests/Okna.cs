@@ -153,11 +153,17 @@ namespace RdpSpravce.Testy
             Okna.Vycisti();
         }
 
-        /// <summary>Hlavní okno na ukázkových datech (/demo).</summary>
-        protected HlavniOkno Ukazka()
+        /// <summary>Hlavní okno na ukázkových datech (/demo), případně upravených před otevřením.</summary>
+        protected HlavniOkno Ukazka(Action<Data> uprava = null)
         {
             Program.Demo = true;
             RdpSpravce.Ukazka.Priprav();
+            if (uprava != null)
+            {
+                Data d = Uloziste.Nacti();
+                uprava(d);
+                Uloziste.Uloz(d);
+            }
             return Otevri();
         }
 

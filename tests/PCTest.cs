@@ -61,15 +61,14 @@ namespace RdpSpravce.Testy
         [Fact]
         public void SlouceniPredaUctyPCSeStejnouAdresouAImportSlouceneSkoci()
         {
-            Program.Demo = true;
-            RdpSpravce.Ukazka.Priprav();
-            Data d = Uloziste.Nacti();
-            string[] ucty = new[] { "ALFA\\novak", "ALFA\\Administrator", "ALFA\\svobodova" }.Select(j => d.Ucty.First(u => u.Uzivatel == j).Id).ToArray();
-            Pripojeni kopie = new Pripojeni { Id = "kopie", Nazev = "Kopie", Adresa = " SRV01.alfa.example ", UcetId = ucty[0] };
-            kopie.DalsiUcty.AddRange(ucty.Skip(1));
-            d.Pripojeni.Add(kopie);
-            Uloziste.Uloz(d);
-            HlavniOkno o = Otevri();
+            string[] ucty = null;
+            HlavniOkno o = Ukazka(data =>
+            {
+                ucty = new[] { "ALFA\\novak", "ALFA\\Administrator", "ALFA\\svobodova" }.Select(j => data.Ucty.First(u => u.Uzivatel == j).Id).ToArray();
+                Pripojeni kopie = new Pripojeni { Id = "kopie", Nazev = "Kopie", Adresa = " SRV01.alfa.example ", UcetId = ucty[0] };
+                kopie.DalsiUcty.AddRange(ucty.Skip(1));
+                data.Pripojeni.Add(kopie);
+            });
             Vyber(o, "ALFA tiskový server");
             Assert.False(Okna.Polozka(o, "Připojení", "Sloučit do").Enabled);
 
@@ -77,7 +76,7 @@ namespace RdpSpravce.Testy
             ToolStripMenuItem sloucit = Okna.Polozka(o, "Připojení", "Sloučit do");
             Assert.Equal(new[] { "ALFA server (AD)" }, sloucit.DropDownItems.Cast<ToolStripItem>().Select(i => i.Text));
             sloucit.DropDownItems[0].PerformClick();
-            d = Uloziste.Nacti();
+            Data d = Uloziste.Nacti();
             Assert.DoesNotContain(d.Pripojeni, p => p.Id == "kopie");
             Assert.Equal(new[] { "kopie" }, d.Sloucene);
             Assert.Equal(new[] { ucty[0], ucty[2] }, d.Pripojeni.Single(p => p.Nazev == "ALFA server (AD)").DalsiUcty);
