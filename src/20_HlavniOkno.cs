@@ -134,7 +134,7 @@ namespace RdpSpravce
         {
             Skupina sk = e.Node.Tag as Skupina;
             if (plnim || sk == null) return;
-            sk.Rozbalena = e.Action == TreeViewAction.Expand;
+            sk.Rozbalena = e.Node.IsExpanded;
             Uloz();
         }
 

@@ -108,6 +108,7 @@ namespace RdpSpravce
             Panel spodni = new Panel();
             spodni.Dock = DockStyle.Bottom;
             spodni.Height = 50;
+            spodni.Width = ClientSize.Width;
             spodni.BackColor = Brand.Bezova;
             Button ulozit = new Button();
             ulozit.Text = "Uložit vše";

@@ -38,6 +38,8 @@ namespace RdpSpravce.Testy
             Assert.False(strom.Nodes[1].IsExpanded);
             strom.Nodes[0].Collapse();
             Assert.False(Uloziste.Nacti().Skupiny[0].Rozbalena);
+            strom.Nodes[1].Expand();
+            Assert.True(Uloziste.Nacti().Skupiny[1].Rozbalena);
 
             Okna.Polozka(o, "Zobrazení", "Dlaždice").PerformClick();
             Assert.True(Uloziste.Nacti().Dlazdice);
@@ -210,6 +212,8 @@ namespace RdpSpravce.Testy
                 Assert.Equal(new[] { "ALFA Svobodová  (ALFA\\svobodova)", "ALFA Administrator  (ALFA\\Administrator)" },
                     Okna.Vse(h).OfType<TextBox>().Select(t => t.Tag.ToString()));
                 Okna.Vse(h).OfType<TextBox>().First().Text = "heslo";
+                Button ulozit = Okna.Vse(h).OfType<Button>().First(b => b.Text == "Uložit vše");
+                Assert.True(h.ClientRectangle.Contains(h.RectangleToClient(ulozit.RectangleToScreen(ulozit.ClientRectangle))));
                 Okna.Klikni(h, "Uložit vše");
             });
             Okna.Zprava(DialogResult.OK);
