@@ -214,7 +214,7 @@ namespace RdpSpravce.Testy
                 Okna.Vse(h).OfType<TextBox>().First().Text = "heslo";
                 Button ulozit = Okna.Vse(h).OfType<Button>().First(b => b.Text == "Uložit vše");
                 Assert.True(h.ClientRectangle.Contains(h.RectangleToClient(ulozit.RectangleToScreen(ulozit.ClientRectangle))));
-                Okna.Klikni(h, "Uložit vše");
+                ulozit.PerformClick();
             });
             Okna.Zprava(DialogResult.OK);
             Okna.Polozka(o, "Účty", "Doplnit hesla hromadně…").PerformClick();
