@@ -129,7 +129,7 @@ namespace RdpSpravce
         static public void SmazTermsrv(string server)
         {
             if (Program.Demo) { Ukazka.SystemovaHesla().Remove(server); return; }
-            Smaz("TERMSRV/" + server, 2);
+            if (!Smaz("TERMSRV/" + server, 2)) Smaz("TERMSRV/" + server, CRED_TYPE_GENERIC);
         }
 
         static void Zapis(string cil, string uzivatel, string heslo, int typ, int persist, string komentar)
@@ -165,9 +165,9 @@ namespace RdpSpravce
             }
         }
 
-        static void Smaz(string cil, int typ)
+        static bool Smaz(string cil, int typ)
         {
-            CredDelete(cil, typ, 0);
+            return CredDelete(cil, typ, 0);
         }
 
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]

@@ -65,9 +65,6 @@ namespace RdpSpravce
             string argumenty = "/v:" + p.Adresa.Trim();
             if (p.CelaObrazovka) argumenty += " /f";
             if (p.AdminRelace) argumenty += " /admin";
-            var bezpecne = new ProcessStartInfo(Path.Combine(Environment.SystemDirectory, "mstsc.exe"), argumenty);
-            bezpecne.UseShellExecute = false;
-            Process.Start(bezpecne);
             if (ulozit) {
                 var vlakno = new Thread(delegate() {
                     Thread.Sleep(UklidPoSekundach * 1000);
@@ -76,6 +73,9 @@ namespace RdpSpravce
                 vlakno.IsBackground = false;
                 vlakno.Start();
             }
+            var bezpecne = new ProcessStartInfo(Path.Combine(Environment.SystemDirectory, "mstsc.exe"), argumenty);
+            bezpecne.UseShellExecute = false;
+            Process.Start(bezpecne);
 
             if (ulozit) return "Spuštěno " + p.ZobrazovanyNazev + " jako " + u.Uzivatel + (nahrazeni ? " (systémové heslo té IP bylo nahrazeno uživatelem " + u.Uzivatel + ")." : ".");
             if (bylevTermsrv) {

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Windows.Forms;
 using Xunit;
 
@@ -171,6 +172,20 @@ namespace RdpSpravce.Testy
             Okna.Hotovo();
             Assert.True(Karta(o, "ALFA server (AD)").Sede);
             Assert.False(smazat.Enabled);
+            o.Close();
+
+            // obecné pověření TERMSRV (cmdkey /generic) mimo ukázku
+            Program.Demo = false;
+            Uloziste.Uloz(new Data { Dlazdice = true, Pripojeni = { new Pripojeni { Nazev = "Tiskárna", Adresa = "tisk.example" } } });
+            File.WriteAllText(Path.Combine(Slozka, "trezor"), "1 " + string.Join(" ", new[] { "TERMSRV/tisk.example", "JINY\\uzivatel", "heslo" }
+                .Select(t => BitConverter.ToString(Encoding.Unicode.GetBytes(t)).Replace("-", ""))) + "\n");
+            o = Otevri();
+            Vyber(o, "Tiskárna");
+            Assert.Equal(Dlazdice.Zelena, Karta(o, "Tiskárna").Pruh);
+            Okna.Zprava(DialogResult.Yes);
+            Okna.Polozka(o, "Připojení", "Smazat systémové heslo serveru").PerformClick();
+            Okna.Hotovo();
+            Assert.True(Karta(o, "Tiskárna").Sede);
         }
 
         [Fact]

@@ -1,3 +1,4 @@
+using System;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -12,9 +13,12 @@ namespace RdpSpravce.Testy
         {
             Data d = new Data { Dlazdice = true };
             Ucet u = new Ucet { Nazev = "Správce", Uzivatel = "ALFA\\spravce" };
+            Ucet druhy = new Ucet { Nazev = "Záložní", Uzivatel = "ALFA\\druhy" };
             d.Ucty.Add(u);
-            d.Pripojeni.Add(new Pripojeni { Nazev = "Server", Adresa = "srv.example:3390", UcetId = u.Id, AdminRelace = true });
+            d.Ucty.Add(druhy);
+            d.Pripojeni.Add(new Pripojeni { Nazev = "Server", Adresa = "srv.example:3390", UcetId = u.Id, DalsiUcty = { druhy.Id }, AdminRelace = true });
             Uloziste.Uloz(d);
+            Hesla.UlozHesloUctu(druhy, "jiné heslo");
             HlavniOkno o = Otevri();
             Assert.True(Karta(o, "Server").Sede);
             Okna.Odpovez<OknoUcty>(w =>
@@ -39,6 +43,15 @@ namespace RdpSpravce.Testy
             Assert.Equal("Spuštěno Server jako ALFA\\spravce.", Okna.Prvek<StatusStrip>(o).Items[0].Text);
             Assert.Equal("ALFA\\spravce", Hesla.UzivatelTermsrv("srv.example"));
             Assert.Equal("tajné heslo", Hesla.HesloUctu(Uloziste.Nacti().Ucty[0]));
+
+            // mstsc se nespustí: dočasné systémové heslo se i tak zase smaže
+            string cesta = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", Slozka);
+            Okna.Zprava(DialogResult.OK);
+            Okna.Polozka(o, "Připojení", "Připojit jako", druhy.ToString()).PerformClick();
+            Environment.SetEnvironmentVariable("PATH", cesta);
+            Okna.Hotovo();
+            Assert.Equal("ALFA\\druhy", Hesla.UzivatelTermsrv("srv.example"));
             Thread.Sleep((Spoustec.UklidPoSekundach + 2) * 1000);
             Assert.False(Hesla.ExistujeTermsrv("srv.example"));
         }
