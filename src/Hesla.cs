@@ -122,14 +122,14 @@ namespace RdpSpravce
         /// Zapíše pověření TERMSRV pro server, které RDP klient použije při připojení.
         static public void ZapisTermsrv(string server, string uzivatel, string heslo)
         {
-            Zapis("TERMSRV/" + server, uzivatel, heslo, 2 /* CRED_TYPE_DOMAIN_PASSWORD */,
-                  2 /* CRED_PERSIST_LOCAL_MACHINE */, "RDP Správce - dočasně při připojení");
+            Zapis("TERMSRV/" + server, uzivatel, heslo, CRED_TYPE_DOMAIN_PASSWORD,
+                  CRED_PERSIST_LOCAL_MACHINE, "RDP Správce - dočasně při připojení");
         }
 
         static public void SmazTermsrv(string server)
         {
             if (Program.Demo) { Ukazka.SystemovaHesla().Remove(server); return; }
-            if (!Smaz("TERMSRV/" + server, 2)) Smaz("TERMSRV/" + server, CRED_TYPE_GENERIC);
+            if (!Smaz("TERMSRV/" + server, CRED_TYPE_DOMAIN_PASSWORD)) Smaz("TERMSRV/" + server, CRED_TYPE_GENERIC);
         }
 
         static void Zapis(string cil, string uzivatel, string heslo, int typ, int persist, string komentar)

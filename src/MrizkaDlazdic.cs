@@ -137,16 +137,16 @@ namespace RdpSpravce
         void Rozvrhni()
         {
             if (drobne == null) return;
-            int okraj = S(12);
-            int mezera = S(8);
-            int v = S(46);
-            int sekNazev = S(34);
+            int okraj = S(Dlazdice.Okraj);
+            int mezera = S(Dlazdice.Mezera);
+            int v = S(Dlazdice.Vyska);
+            int sekNazev = S(Dlazdice.Nadpis);
             bool scroll = false;
             for (int cyklus = 0; cyklus < 2; cyklus++) // podruhé s posuvníkem, který ubere šířku
             {
                 int client = ClientSize.Width - (scroll ? posuvnik.Width : 0);
-                int sirka = Math.Max(S(210), client - 2 * okraj);
-                sloupcu = Math.Max(1, (sirka + mezera) / (S(210) + mezera));
+                int sirka = Math.Max(S(Dlazdice.MinSirka), client - 2 * okraj);
+                sloupcu = Math.Max(1, (sirka + mezera) / (S(Dlazdice.MinSirka) + mezera));
                 int w = (sirka - (sloupcu - 1) * mezera) / sloupcu;
                 int y = S(4);
                 foreach (Sekce s in sekce)
@@ -205,7 +205,7 @@ namespace RdpSpravce
                 Rectangle r = s.Obdelnik;
                 r.Offset(off);
                 if (r.Bottom < e.ClipRectangle.Top || r.Top > e.ClipRectangle.Bottom) continue; // mimo oblast kreslení
-                int y = r.Top + S(34) - nadpis.Height - S(10); // nadpis sekce nad první řadou karet
+                int y = r.Top + S(Dlazdice.Nadpis) - nadpis.Height - S(10); // nadpis sekce nad první řadou karet
 
                 string txt = s.Nazev;
                 Size sz = TextRenderer.MeasureText(g, txt, nadpis, new Size(int.MaxValue, int.MaxValue), dole);
@@ -237,9 +237,9 @@ namespace RdpSpravce
             using (Pen pp = new Pen(okraj)) g.DrawRectangle(pp, r.X, r.Y, r.Width - 1, r.Height - 1);
             if (aktiv && Focused)
                 using (Pen fp = new Pen(Brand.Cervena)) g.DrawRectangle(fp, r.X + 1, r.Y + 1, r.Width - 3, r.Height - 3);
-            using (SolidBrush pr = new SolidBrush(c.Pruh)) g.FillRectangle(pr, r.X + 1, r.Y + 1, S(4), r.Height - 2);
+            using (SolidBrush pr = new SolidBrush(c.Pruh)) g.FillRectangle(pr, r.X + 1, r.Y + 1, S(Dlazdice.Pruh), r.Height - 2);
 
-            int vlevo = r.X + S(4) + S(8);
+            int vlevo = r.X + S(Dlazdice.Pruh) + S(8);
             int zprava = r.Right - vlevo - S(8);
             int hVelka = Font.Height;
             int hMala = drobne.Height;

@@ -51,7 +51,7 @@ namespace RdpSpravce
 
         /// <summary>Převede připojení na text XML.</summary>
         public static string NaText(Data d) {
-            d.Verze = "0.1.6";
+            d.Verze = Program.Verze;
             XmlSerializer serializer = new XmlSerializer(typeof(Data));
             XmlWriterSettings nast = new XmlWriterSettings();
             nast.Indent = true;
@@ -135,10 +135,10 @@ namespace RdpSpravce
             XmlElement koren = dok.CreateElement("RdpSpravceZaloha");
             dok.AppendChild(koren);
             koren.SetAttribute("verze", "1");
-            koren.SetAttribute("program", "RDP Správce v0.1.6");
+            koren.SetAttribute("program", Program.Nazev + " v" + Program.Verze);
             koren.SetAttribute("vytvoreno", DateTime.Now.ToString("s"));
             koren.SetAttribute("pocitac", Environment.MachineName);
-            koren.AppendChild(dok.CreateComment(" PRIROTO s.r.o. - www.priroto.example · Vytvořeno: RDP Správce v0.1.6, " + DateTime.Now.ToString("d. M. yyyy H:mm") + " "));
+            koren.AppendChild(dok.CreateComment(" PRIROTO s.r.o. - www.priroto.example · Vytvořeno: " + Program.Nazev + " v" + Program.Verze + ", " + DateTime.Now.ToString("d. M. yyyy H:mm") + " "));
 
             XmlDocument obsah = new XmlDocument();
             obsah.LoadXml(Uloziste.NaText(d));
