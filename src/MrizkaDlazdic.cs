@@ -191,13 +191,13 @@ namespace RdpSpravce
             g.Clear(BackColor);
             if (drobne == null) return;
             Point off = AutoScrollPosition;
-            TextFormatFlags oz = TextFormatFlags.NoPrefix | TextFormatFlags.EndEllipsis | TextFormatFlags.SingleLine | TextFormatFlags.NoPadding;
-            TextFormatFlags dole = TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.NoPadding;
+            TextFormatFlags zkracene = TextFormatFlags.NoPrefix | TextFormatFlags.EndEllipsis | TextFormatFlags.SingleLine | TextFormatFlags.NoPadding;
+            TextFormatFlags cele = TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.NoPadding;
             if (vse.Count == 0)
             {
                 TextRenderer.DrawText(g, "Nic tu není - upravte hledání, nebo založte PC (Připojení → Nové PC).", Font,
                     new Rectangle(S(16), S(16), Math.Max(10, ClientSize.Width - S(32)), Font.Height * 2), Brand.Seda,
-                    oz | TextFormatFlags.WordBreak);
+                    zkracene | TextFormatFlags.WordBreak);
                 return;
             }
             foreach (Sekce s in sekce)
@@ -208,11 +208,11 @@ namespace RdpSpravce
                 int y = r.Top + S(Dlazdice.Nadpis) - nadpis.Height - S(10); // nadpis sekce nad první řadou karet
 
                 string txt = s.Nazev;
-                Size sz = TextRenderer.MeasureText(g, txt, nadpis, new Size(int.MaxValue, int.MaxValue), dole);
-                TextRenderer.DrawText(g, txt, nadpis, new Point(r.Left, y), Brand.Text, dole);
+                Size sz = TextRenderer.MeasureText(g, txt, nadpis, new Size(int.MaxValue, int.MaxValue), cele);
+                TextRenderer.DrawText(g, txt, nadpis, new Point(r.Left, y), Brand.Text, cele);
                 string pocet = "(" + s.Karty.Count + ")";
-                Size t2 = TextRenderer.MeasureText(g, pocet, Font, new Size(int.MaxValue, int.MaxValue), dole);
-                TextRenderer.DrawText(g, pocet, Font, new Point(r.Left + sz.Width + S(6), y + (nadpis.Height - Font.Height) / 2), Brand.Seda, dole);
+                Size t2 = TextRenderer.MeasureText(g, pocet, Font, new Size(int.MaxValue, int.MaxValue), cele);
+                TextRenderer.DrawText(g, pocet, Font, new Point(r.Left + sz.Width + S(6), y + (nadpis.Height - Font.Height) / 2), Brand.Seda, cele);
                 int od = r.Left + sz.Width + t2.Width + S(14);
                 int u = y + nadpis.Height / 2 + 1;
                 using (Pen pl = new Pen(Brand.Linka))
@@ -221,11 +221,11 @@ namespace RdpSpravce
                     g.FillRectangle(pred, r.Left, y + nadpis.Height + S(2), Math.Min(sz.Width, S(28)), Math.Max(2, S(2)));
 
                 foreach (Karta c in s.Karty)
-                    KresliKartu(g, c, off, oz, dole);
+                    KresliKartu(g, c, off, zkracene, cele);
             }
         }
 
-        void KresliKartu(Graphics g, Karta c, Point off, TextFormatFlags tf, TextFormatFlags tm)
+        void KresliKartu(Graphics g, Karta c, Point off, TextFormatFlags zkracene, TextFormatFlags cele)
         {
             Rectangle r = c.Obdelnik;
             r.Offset(off);
@@ -249,12 +249,12 @@ namespace RdpSpravce
             int pravo = 0;
             if (!string.IsNullOrEmpty(c.Stitek))
             {
-                pravo = TextRenderer.MeasureText(g, c.Stitek, drobne, new Size(int.MaxValue, int.MaxValue), tm).Width;
-                TextRenderer.DrawText(g, c.Stitek, drobne, new Point(r.Right - S(8) - pravo, yy + (hVelka - hMala) / 2 + 1), Brand.Seda, tm);
+                pravo = TextRenderer.MeasureText(g, c.Stitek, drobne, new Size(int.MaxValue, int.MaxValue), cele).Width;
+                TextRenderer.DrawText(g, c.Stitek, drobne, new Point(r.Right - S(8) - pravo, yy + (hVelka - hMala) / 2 + 1), Brand.Seda, cele);
                 pravo += S(8);
             }
-            TextRenderer.DrawText(g, c.Nazev, Font, new Rectangle(vlevo, yy, Math.Max(10, zprava - pravo), hVelka), c.Sede && !aktiv ? Brand.Seda : Brand.Text, tf);
-            TextRenderer.DrawText(g, c.Podtitul, drobne, new Rectangle(vlevo, yy + hVelka, Math.Max(10, zprava), hMala), Brand.Seda, tf);
+            TextRenderer.DrawText(g, c.Nazev, Font, new Rectangle(vlevo, yy, Math.Max(10, zprava - pravo), hVelka), c.Sede && !aktiv ? Brand.Seda : Brand.Text, zkracene);
+            TextRenderer.DrawText(g, c.Podtitul, drobne, new Rectangle(vlevo, yy + hVelka, Math.Max(10, zprava), hMala), Brand.Seda, zkracene);
         }
 
         // --- myš a klávesnice ---

@@ -48,12 +48,12 @@ namespace RdpSpravce
             if (string.IsNullOrEmpty(p.Adresa)) throw new InvalidOperationException("Připojení nemá vyplněnou adresu.");
             if (Program.Demo) return "Ukázkový režim - připojení k " + p.Adresa + (u == null ? string.Empty : " jako " + u.Uzivatel) + " se nespouští.";
             string server = Server(p.Adresa);
-            bool bylevTermsrv = Hesla.ExistujeTermsrv(server);
-            string kdo = bylevTermsrv ? Hesla.UzivatelTermsrv(server) : null;
-            bool sediUzivatel = bylevTermsrv && u != null && UzivateleSedi(kdo, u.Uzivatel);
+            bool bylTermsrv = Hesla.ExistujeTermsrv(server);
+            string kdo = bylTermsrv ? Hesla.UzivatelTermsrv(server) : null;
+            bool sediUzivatel = bylTermsrv && u != null && UzivateleSedi(kdo, u.Uzivatel);
             string heslo = u == null ? null : Hesla.HesloUctu(u);
-            bool ulozit = !string.IsNullOrEmpty(heslo) && (!bylevTermsrv || !sediUzivatel);
-            bool nahrazeni = ulozit && bylevTermsrv;
+            bool ulozit = !string.IsNullOrEmpty(heslo) && (!bylTermsrv || !sediUzivatel);
+            bool nahrazeni = ulozit && bylTermsrv;
             if (ulozit) {
                 lock (zamek) {
                     Rozpracovane r;
@@ -73,12 +73,12 @@ namespace RdpSpravce
                 vlakno.IsBackground = false;
                 vlakno.Start();
             }
-            var bezpecne = new ProcessStartInfo(Path.Combine(Environment.SystemDirectory, "mstsc.exe"), argumenty);
-            bezpecne.UseShellExecute = false;
-            Process.Start(bezpecne);
+            var spusteni = new ProcessStartInfo(Path.Combine(Environment.SystemDirectory, "mstsc.exe"), argumenty);
+            spusteni.UseShellExecute = false;
+            Process.Start(spusteni);
 
             if (ulozit) return "Spuštěno " + p.ZobrazovanyNazev + " jako " + u.Uzivatel + (nahrazeni ? " (systémové heslo té IP bylo nahrazeno uživatelem " + u.Uzivatel + ")." : ".");
-            if (bylevTermsrv) {
+            if (bylTermsrv) {
                 string zprava = "Spuštěno " + p.ZobrazovanyNazev + " - mstsc použije uložené systémové heslo";
                 if (u != null && !string.IsNullOrEmpty(kdo) && !UzivateleSedi(kdo, u.Uzivatel))
                     return zprava + " uživatele " + kdo + ", ne " + u.Uzivatel + " - zadejte heslo v Účty nebo smažte systémové heslo té IP.";

@@ -23,8 +23,8 @@ namespace RdpSpravce
         public static string Slozka {
             get {
                 if (Program.Demo) return Ukazka.Slozka;
-                string skrz = Environment.GetEnvironmentVariable("RDPSPRAVCE_DATA");
-                if (!String.IsNullOrEmpty(skrz)) return skrz;
+                string zPromenne = Environment.GetEnvironmentVariable("RDPSPRAVCE_DATA");
+                if (!String.IsNullOrEmpty(zPromenne)) return zPromenne;
                 return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "PRIROTO", "RDP-Spravce");
             }
         }
@@ -144,20 +144,20 @@ namespace RdpSpravce
             obsah.LoadXml(Uloziste.NaText(d));
             koren.AppendChild(dok.ImportNode(obsah.DocumentElement, true));
 
-            int poctemHesel = 0;
+            int pocetHesel = 0;
             if (hesloZalohy != null) {
                 StringBuilder hesla = new StringBuilder();
                 foreach (Ucet u in d.Ucty) {
                     string heslo = Hesla.HesloUctu(u);
                     if (heslo == null) continue;
                     hesla.Append(u.Id).Append('\t').Append(Convert.ToBase64String(Encoding.UTF8.GetBytes(heslo))).Append('\n');
-                    poctemHesel++;
+                    pocetHesel++;
                 }
 
                 byte[] sul = Nahodne(16), iv = Nahodne(16), klic, macKlic;
                 Klice(hesloZalohy, sul, out klic, out macKlic);
 
-                byte[] prostreti = Encoding.UTF8.GetBytes(hesla.ToString());
+                byte[] prostyText = Encoding.UTF8.GetBytes(hesla.ToString());
                 byte[] sifra;
                 using (Aes aes = Aes.Create()) {
                     aes.Key = klic;
@@ -165,15 +165,15 @@ namespace RdpSpravce
                     aes.Mode = CipherMode.CBC;
                     aes.Padding = PaddingMode.PKCS7;
                     using (ICryptoTransform transformace = aes.CreateEncryptor()) {
-                        sifra = transformace.TransformFinalBlock(prostreti, 0, prostreti.Length);
+                        sifra = transformace.TransformFinalBlock(prostyText, 0, prostyText.Length);
                     }
                 }
-                Array.Clear(prostreti, 0, prostreti.Length);
+                Array.Clear(prostyText, 0, prostyText.Length);
 
                 XmlElement el = dok.CreateElement("Hesla");
                 el.SetAttribute("kdf", "PBKDF2-SHA1-" + Iteraci);
                 el.SetAttribute("sifra", "AES-256-CBC+HMAC-SHA256");
-                el.SetAttribute("pocet", poctemHesel.ToString());
+                el.SetAttribute("pocet", pocetHesel.ToString());
                 el.SetAttribute("sul", Convert.ToBase64String(sul));
                 el.SetAttribute("iv", Convert.ToBase64String(iv));
                 el.SetAttribute("mac", Convert.ToBase64String(Mac(macKlic, iv, sifra)));
@@ -190,7 +190,7 @@ namespace RdpSpravce
             }
             if (File.Exists(cesta)) File.Delete(cesta);
             File.Move(docasny, cesta);
-            return poctemHesel;
+            return pocetHesel;
         }
 
         /// <summary>Načte zálohu: data, údaje o vzniku a případná zašifrovaná hesla.</summary>
@@ -232,24 +232,24 @@ namespace RdpSpravce
             Klice(hesloZalohy, sul, out klic, out macKlic);
             if (!Stejne(Mac(macKlic, iv, sifra), Convert.FromBase64String(o.Mac))) throw new CryptographicException("Heslo zálohy nesouhlasí (nebo je soubor poškozený).");
 
-            byte[] prostreti;
+            byte[] prostyText;
             using (Aes aes = Aes.Create()) {
                 aes.Key = klic;
                 aes.IV = iv;
                 aes.Mode = CipherMode.CBC;
                 aes.Padding = PaddingMode.PKCS7;
                 using (ICryptoTransform transformace = aes.CreateDecryptor()) {
-                    prostreti = transformace.TransformFinalBlock(sifra, 0, sifra.Length);
+                    prostyText = transformace.TransformFinalBlock(sifra, 0, sifra.Length);
                 }
             }
 
             Dictionary<string, string> vysledek = new Dictionary<string, string>();
-            foreach (string radek in Encoding.UTF8.GetString(prostreti).Split('\n')) {
+            foreach (string radek in Encoding.UTF8.GetString(prostyText).Split('\n')) {
                 int t = radek.IndexOf('\t');
                 if (t <= 0) continue;
                 vysledek[radek.Substring(0, t)] = Encoding.UTF8.GetString(Convert.FromBase64String(radek.Substring(t + 1)));
             }
-            Array.Clear(prostreti, 0, prostreti.Length);
+            Array.Clear(prostyText, 0, prostyText.Length);
             return vysledek;
         }
 
