@@ -256,16 +256,10 @@ namespace RdpSpravce
             if (p == null) return;
             foreach (Pripojeni cil in data.Pripojeni)
                 if (cil != p && string.Equals(cil.Adresa.Trim(), p.Adresa.Trim(), StringComparison.OrdinalIgnoreCase))
-                {
-                    Pripojeni c = cil;
-                    Polozka(mSloucit, cil.ZobrazovanyNazev, delegate { Sluc(p, c); });
-                }
+                    Polozka(mSloucit, cil.ZobrazovanyNazev, delegate { Sluc(p, cil); });
             mSloucit.Enabled = mSloucit.DropDownItems.Count > 0;
             foreach (Ucet u in p.UctyPC(data))
-            {
-                Ucet x = u;
-                Polozka(mPripojitJako, u.ToString(), delegate { Pripoj(p, x); });
-            }
+                Polozka(mPripojitJako, u.ToString(), delegate { Pripoj(p, u); });
             mPripojitJako.DropDownItems.Add(new ToolStripSeparator());
             Polozka(mPripojitJako, "Jiný účet…", delegate { JinyUcet(p); });
         }

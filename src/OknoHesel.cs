@@ -160,7 +160,7 @@ namespace RdpSpravce
                 }
                 catch (Exception ex)
                 {
-                    MessageBox.Show(this, "Účet „" + (Ucet)h.Tag + "“: " + ex.Message, "RDP Správce",
+                    MessageBox.Show(this, "Účet „" + h.Tag + "“: " + ex.Message, "RDP Správce",
                         MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     return;
                 }
